@@ -30,7 +30,7 @@ public sealed class FakeNetworkTransport : INetworkTransport
     /// <summary>
     /// Never fails and ignores the spec.
     /// </summary>
-    public Task<(Guid Id, string? Error)> ConnectAsync(PeerSpec spec)
+    public Task<(Guid ClientId, string? Error)> ConnectAsync(PeerSpec spec)
     {
         var id = Guid.NewGuid();
         _live.Add(id);

@@ -68,7 +68,6 @@ public sealed class PortManager
     {
         // Handles left by a crashed run are removed before new ports are created.
         RemoveStragglers();
-        _config.MasterOn = true;
         if (_config.MasterOn) BringUp();
         Changed?.Invoke();
     }

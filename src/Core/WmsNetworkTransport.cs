@@ -207,5 +207,6 @@ public sealed partial class WmsNetworkTransport : INetworkTransport
     }
 
     private readonly object _gate = new object();
+    private MidiNetworkAdvertisedHostWatcher? _watcher;
     private readonly HashSet<Guid> _ours = new HashSet<Guid>();
 }
