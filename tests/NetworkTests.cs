@@ -118,6 +118,23 @@ public class NetworkTests
     }
 
     [Fact]
+    public void A_session_the_host_ends_shows_as_failed()
+    {
+        var host = Host("MIDICoda Test Ending", false);
+        var peers = Peers(new Config());
+        try
+        {
+            peers.Start();
+            Assert.Null(peers.AddByAddress(host.ActualAddress + ":" + host.ActualPort));
+            Assert.True(Setup.Until(() => peers.ConnectedCount == 1));
+            Remove(host);
+            Assert.True(Setup.Until(() => peers.Snapshot().Single().State == PeerState.Failed));
+            Assert.Equal("The other device ended the session.", peers.Snapshot().Single().Meta);
+        }
+        finally { peers.Shutdown(); Remove(host); }
+    }
+
+    [Fact]
     public void AddByAddress_refuses_what_is_no_usable_address()
     {
         var peers = Peers(new Config());
