@@ -11,6 +11,7 @@ public sealed class TrayHost : IDisposable
     private readonly PeerManager _peers;
     private readonly PopupWindow _popup;
     private readonly Forms.NotifyIcon _icon = new();
+    private bool _disposed;
 
     public TrayHost(PortManager ports, PeerManager peers, PopupWindow popup, Action quit)
     {
@@ -26,9 +27,11 @@ public sealed class TrayHost : IDisposable
         _icon.Visible = true;
     }
 
-    /// <summary>Changed comes from timer and background threads: the icon is set on the UI thread.</summary>
+    /// <summary>Changed comes from timer and background threads: the icon is set on the UI thread,
+    /// unless Quit has removed it by then (the managers' shutdown raises Changed too).</summary>
     private void Update() => _popup.Dispatcher.InvokeAsync(() =>
     {
+        if (_disposed) return;
         bool warn = _ports.HasFailures || _peers.HasProblems || _ports.Problem != null || _peers.Problem != null;
         _icon.Icon = warn ? System.Drawing.SystemIcons.Warning : System.Drawing.SystemIcons.Application;
         _icon.Text = $"MIDICoda: {_ports.LiveCount} port(s) live, {_peers.ConnectedCount} peer(s) connected";
@@ -48,6 +51,7 @@ public sealed class TrayHost : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _icon.Visible = false;
         _icon.Dispose();
     }
