@@ -12,6 +12,7 @@ public sealed class TrayHost : IDisposable
     private readonly PopupWindow _popup;
     private readonly Forms.NotifyIcon _icon = new();
     private bool _disposed;
+    private DateTime _deactivated;
 
     public TrayHost(PortManager ports, PeerManager peers, PopupWindow popup, Action quit)
     {
@@ -21,6 +22,8 @@ public sealed class TrayHost : IDisposable
         _icon.ContextMenuStrip = new Forms.ContextMenuStrip();
         _icon.ContextMenuStrip.Items.Add("Quit", null, (_, _) => quit());
         _icon.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left) Toggle(); };
+        // A click on the tray first takes focus from the popup, which hides it (unless pinned).
+        popup.Deactivated += (_, _) => _deactivated = DateTime.UtcNow;
         ports.Changed += Update;
         peers.Changed += Update;
         Update();
@@ -40,7 +43,7 @@ public sealed class TrayHost : IDisposable
     /// <summary>Shows the popup at the tray's corner of the work area, or hides it.</summary>
     private void Toggle()
     {
-        if (_popup.IsVisible) { _popup.Hide(); return; }
+        if (_popup.IsVisible || DateTime.UtcNow - _deactivated < TimeSpan.FromMilliseconds(300)) { _popup.Hide(); return; }
         var area = SystemParameters.WorkArea;
         // A work area that starts past the screen's edge has the taskbar on that side.
         _popup.Left = area.Left > 0 ? area.Left : area.Right - _popup.Width;
