@@ -113,7 +113,7 @@ public sealed class PeerManager : IDisposable
         Raise();
     }
 
-    public void Dispose() { _timer?.Dispose(); }
+    public void Dispose() { _timer?.Dispose(); _net.HostsChanged -= OnHosts; if (_up) _net.StopDiscovery(); }
 
     // ---- what the list shows ----
 
@@ -323,7 +323,8 @@ public sealed class PeerManager : IDisposable
             else
             {
                 if (error == null) { _net.DisconnectAsync(id); error = "cancelled"; }   // it connected after being turned off
-                e.State = PeerState.Failed; e.Error = error;
+                // A peer turned off, or a session ended, meanwhile keeps the row its off path set.
+                if (_up && e.Config?.Enabled == true) { e.State = PeerState.Failed; e.Error = error; }
                 // Tick retries no sooner than 10 s later.
                 e.NextRetry = DateTime.UtcNow.AddSeconds(10);
             }
