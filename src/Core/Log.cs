@@ -15,7 +15,7 @@ public static class Log
 {
     private static readonly object Gate = new();
 
-    public static string Path_ => System.IO.Path.Combine(Config.Folder, "midicoda.log");
+    public static string FilePath => System.IO.Path.Combine(Config.Folder, "midicoda.log");
 
     public static void Write(string message)
     {
@@ -26,9 +26,9 @@ public static class Log
                 // Done on every write, so a removed folder is recreated.
                 System.IO.Directory.CreateDirectory(Config.Folder);
                 // Keep it small. A runaway log in a MIDI rig helps nobody.
-                var fi = new System.IO.FileInfo(Path_);
+                var fi = new System.IO.FileInfo(FilePath);
                 // Over 512 KiB the whole file is deleted, not trimmed, and the log restarts empty.
-                if (fi.Exists && fi.Length > 524_288) System.IO.File.Delete(Path_);
+                if (fi.Exists && fi.Length > 524_288) System.IO.File.Delete(FilePath);
 
                 var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}  {message}" + Environment.NewLine;
                 // Retry briefly: another process can be appending at the same moment.
@@ -37,7 +37,7 @@ public static class Log
                     // Five attempts 20 ms apart. If all of them fail, the line is lost.
                     try
                     {
-                        using var fs = new System.IO.FileStream(Path_,
+                        using var fs = new System.IO.FileStream(FilePath,
                             System.IO.FileMode.Append, System.IO.FileAccess.Write,
                             System.IO.FileShare.Read | System.IO.FileShare.Write | System.IO.FileShare.Delete);
                         var bytes = Encoding.UTF8.GetBytes(line);
