@@ -47,7 +47,7 @@ public static class NetProbe
                 w.Stop();
                 sb.AppendLine($"advertised hosts found on the LAN: {found.Count}");
                 foreach (var h in found.Values)
-                    sb.AppendLine($"  {h.UmpEndpointName} | host {h.HostName} | {string.Join(",", System.Linq.Enumerable.Select(h.IPv4Addresses, a => a.ToString()))}:{h.Port} | deviceId={h.DeviceId} | productInstance={h.ProductInstanceId}");
+                    sb.AppendLine($"  {h.UmpEndpointName} | host {h.HostName} | {string.Join(",", h.IPv4Addresses.Select(a => a.ToString()))}:{h.Port} | deviceId={h.DeviceId} | productInstance={h.ProductInstanceId}");
             }
         }
         catch (Exception ex) { sb.AppendLine("EXCEPTION " + ex); }
