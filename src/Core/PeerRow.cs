@@ -1,6 +1,3 @@
-using Windows.Devices.Midi2.Transports.Network;
-using Windows.Foundation;
-
 namespace MIDICoda.Core;
 
 /// <summary>
