@@ -9,7 +9,7 @@ namespace MIDICoda.Core;
 /// Testing support, triggered by launch flags. <c>--selftest</c> exercises the port
 /// lifecycle against real Windows MIDI Services (an MKSS kernel port is the end-to-end
 /// proof: not "can the provider create ports" but "ports appear in WinMM and loop
-/// notes") and writes a report next to the exe. Headless: no windows, no sidebar icon.
+/// notes") and writes a report next to the exe. Headless: no windows, no tray icon.
 /// Only this application's own ports are ever created or removed.
 /// </summary>
 public static class SelfTest
